@@ -108,7 +108,7 @@ namespace HmmoConverter
                                 }
                                 // Order per named section: head, optional KeyFrames block, then
                                 // geometry.
-                                HmmoWriter.WriteHead(binaryWriter, objName, local);
+                                HmmoWriter.WriteHead(binaryWriter, objName, local, false);
                                 // Nine channels in column order: translate x/y/z, rotate x/y/z,
                                 // scale x/y/z. The numbered key wins over the named alias, and
                                 // scale channels default to 1.

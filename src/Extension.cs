@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace HmmoConverter {
     static class Extension {
-        public static void Warning(string text, params object[] par) {
+        public static void Warning(this string text, params object[] par) {
             Console.ForegroundColor = ConsoleColor.Yellow;
             Console.WriteLine(text, par);
             Console.ResetColor();
@@ -95,13 +95,13 @@ namespace HmmoConverter {
         }
 
         // TryParse Double
-        public static bool TPDouble(string src, out double result) {
+        public static bool TPDouble(this string src, out double result) {
             // Invariant culture makes "1.5" parse the same way regardless of the system locale.
             return double.TryParse(src, NumberStyles.Float, CultureInfo.InvariantCulture, out result);
         }
 
         // TryParse Int
-        public static bool TPInt(string src, out int result) {
+        public static bool TPInt(this string src, out int result) {
             return int.TryParse(src, NumberStyles.Integer, CultureInfo.InvariantCulture, out result);
         }
     }

@@ -29,6 +29,7 @@ namespace HmmoConverter
             // Captured before any PushCWD, so that popping back to an empty stack restores the
             // starting directory.
             CWDManager.InitCWD();
+            UniformReader.CurrentHost = new ConverterHostInterface();
             
             OpenFileDialog dialog = new OpenFileDialog();
             dialog.Title = "Select File";

@@ -30,13 +30,17 @@ namespace HmmoConverter {
             CWDManager.PushCWD(f);
             // Load CSV/B3D object
             UnifiedObject tempObject;
+            bool loaded;
             // The extension check is case-insensitive. Anything other than .obj, including .b3d,
             // goes to the CSV/B3D parser.
             if (System.IO.Path.GetExtension(inputFile).ToLowerInvariant() == ".obj") {
-                if (!WavefrontParser.LoadObject(f, TextEncoding.GetSystemEncodingFromFile(f, (Encoding)null), out tempObject)) return null;
+                loaded = WavefrontParser.LoadObject(f, TextEncoding.GetSystemEncodingFromFile(f, (Encoding)null), out tempObject);
             } else {
-                if (!CsvB3dParser.LoadObject(f, TextEncoding.GetSystemEncodingFromFile(f, (Encoding)null), out tempObject)) return null;
+                loaded = CsvB3dParser.LoadObject(f, TextEncoding.GetSystemEncodingFromFile(f, (Encoding)null), out tempObject);
             }
+            // Popped on every path, so that a failed load leaves the next relative path as it was.
+            CWDManager.PopCWD();
+            if (!loaded) return null;
             // Only static objects can be written. Any other loaded object type returns null, just
             // as a parse failure does.
             StaticObject staticObject = tempObject as StaticObject;
@@ -53,7 +57,6 @@ namespace HmmoConverter {
             }
 
             // Return
-            CWDManager.PopCWD();
             return staticObject;
         }
     }
