@@ -264,7 +264,7 @@ namespace HmmoConverter {
             return length == 0 ? v : new Vector3(v.X / length, v.Y / length, v.Z / length);
         }
 
-        private static byte ToByte(double value) {
+        internal static byte ToByte(double value) {
             return (byte)Math.Max(0, Math.Min(255, Math.Round(value)));
         }
     }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using OpenBveApi.Colors;
-using OpenBveApi.Hosts;
 using OpenBveApi.Math;
 using OpenBveApi.Objects;
 
@@ -110,18 +109,18 @@ namespace HmmoConverter {
                 switch (keyword) {
                     case "kd":
                         if ((numbers = ReadNumbers(fileName, n, words, 3)) != null) {
-                            material.Color = new Color32(ToByte(numbers[0]), ToByte(numbers[1]), ToByte(numbers[2]), material.Color.A);
+                            material.Color = new Color32(Channel(numbers[0]), Channel(numbers[1]), Channel(numbers[2]), material.Color.A);
                         }
                         break;
                     case "d":
                     case "tr":
                         if ((numbers = ReadNumbers(fileName, n, words, 1)) != null) {
-                            material.Color.A = ToByte(keyword == "d" ? numbers[0] : 1 - numbers[0]);
+                            material.Color.A = Channel(keyword == "d" ? numbers[0] : 1 - numbers[0]);
                         }
                         break;
                     case "ke":
                         if ((numbers = ReadNumbers(fileName, n, words, 3)) != null) {
-                            material.EmissiveColor = new Color24(ToByte(numbers[0]), ToByte(numbers[1]), ToByte(numbers[2]));
+                            material.EmissiveColor = new Color24(Channel(numbers[0]), Channel(numbers[1]), Channel(numbers[2]));
                             if (!material.EmissiveColor.Equals(Color24.Black)) material.Flags |= MeshMaterialFlags.Emissive;
                         }
                         break;
@@ -146,6 +145,10 @@ namespace HmmoConverter {
             return numbers;
         }
 
+        private static byte Channel(double fraction) {
+            return CsvB3dParser.ToByte(fraction * 255);
+        }
+
         /// <summary>
         /// A 1-based index, or a negative one counting back from the last read, made 0-based; -1
         /// where it names nothing read so far.
@@ -154,10 +157,6 @@ namespace HmmoConverter {
             if (!text.TPInt(out int index)) return -1;
             index = index < 0 ? count + index : index - 1;
             return index >= 0 && index < count ? index : -1;
-        }
-
-        private static byte ToByte(double fraction) {
-            return (byte)Math.Max(0, Math.Min(255, Math.Round(fraction * 255)));
         }
     }
 }
