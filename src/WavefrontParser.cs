@@ -54,8 +54,9 @@ namespace HmmoConverter {
                         foreach (string word in words.Skip(1)) {
                             string[] parts = word.Split('/');
                             int position = Resolve(parts[0], positions.Count);
-                            int texture = parts.Length > 1 && parts[1] != "" ? Resolve(parts[1], textureCoordinates.Count) : -1;
-                            if (position < 0 || (parts.Length > 1 && parts[1] != "" && texture < 0)) {
+                            bool textured = parts.Length > 1 && parts[1] != "";
+                            int texture = textured ? Resolve(parts[1], textureCoordinates.Count) : -1;
+                            if (position < 0 || (textured && texture < 0)) {
                                 face = null;
                                 break;
                             }
