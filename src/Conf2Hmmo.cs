@@ -49,7 +49,7 @@ namespace HmmoConverter
                             HmmoWriter.OptimizeObject = !conf_optimize.Contains("object");
                             HmmoWriter.OptimizeMaterial = !conf_optimize.Contains("material");
                             string hmmsimfunc = TryDict(dict, "hmmsimfunc", "").ToLowerInvariant();
-                            HmmoWriter.AutoLightMap = !hmmsimfunc.Contains("autolightmap");
+                            HmmoWriter.AutoLightMap = hmmsimfunc.Contains("autolightmap");
                         }
                         else if (dict.Key == "mesh" || dict.Key == "object")
                         {

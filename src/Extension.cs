@@ -34,7 +34,7 @@ namespace HmmoConverter {
             int offset;
 
             // this is the easy case.  The file is inside of the working directory.
-            if(fullPath.StartsWith(workingDirectory)) {
+            if(fullPath.StartsWith(workingDirectory + Path.DirectorySeparatorChar)) {
                 // The +1 skips the separator. For example, "C:\a" and "C:\a\t.png" give "t.png".
                 return fullPath.Substring(workingDirectory.Length+1);
             }

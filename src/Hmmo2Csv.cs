@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using OpenBveApi.Colors;
@@ -61,7 +62,7 @@ namespace HmmoConverter {
                             case "Local":
                                 writer.Write("; ");
                                 for (int i = 0; i < 12; i++) {
-                                    writer.Write(reader.ReadSingle() + " ");
+                                    writer.Write(reader.ReadSingle().ToString(CultureInfo.InvariantCulture) + " ");
                                 }
                                 writer.WriteLine();
                                 break;
@@ -69,15 +70,15 @@ namespace HmmoConverter {
                                 loopi = reader.ReadInt32();
                                 for (int i = 0; i < loopi; i ++) {
                                     writer.Write("; ");
-                                    writer.Write(reader.ReadSingle().ToString(SFormat) + " ");
-                                    writer.Write(reader.ReadSingle().ToString(SFormat) + " ");
-                                    writer.Write(reader.ReadSingle().ToString(SFormat) + " ");
-                                    writer.Write(reader.ReadSingle().ToString(SFormat) + " ");
-                                    writer.Write(reader.ReadSingle().ToString(SFormat) + " ");
-                                    writer.Write(reader.ReadSingle().ToString(SFormat) + " ");
-                                    writer.Write(reader.ReadSingle().ToString(SFormat) + " ");
-                                    writer.Write(reader.ReadSingle().ToString(SFormat) + " ");
-                                    writer.Write(reader.ReadSingle().ToString(SFormat) + " ");
+                                    writer.Write(reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture) + " ");
+                                    writer.Write(reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture) + " ");
+                                    writer.Write(reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture) + " ");
+                                    writer.Write(reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture) + " ");
+                                    writer.Write(reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture) + " ");
+                                    writer.Write(reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture) + " ");
+                                    writer.Write(reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture) + " ");
+                                    writer.Write(reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture) + " ");
+                                    writer.Write(reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture) + " ");
                                     writer.WriteLine();
                                 }
                                 break;
@@ -133,9 +134,9 @@ namespace HmmoConverter {
                                 loopi = reader.ReadInt32();
                                 for (int i = 0; i < loopi; i++) {
                                     writer.WriteLine("AddVertex, {0}, {1}, {2}",
-                                        reader.ReadSingle().ToString(SFormat),
-                                        reader.ReadSingle().ToString(SFormat),
-                                        reader.ReadSingle().ToString(SFormat));
+                                        reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture),
+                                        reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture),
+                                        reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture));
                                 }
                                 break;
                             case "UV0":
@@ -143,8 +144,8 @@ namespace HmmoConverter {
                                 for (int i = 0; i < loopi; i++) {
                                     // The index i matches the vertex order, because Vertices and
                                     // UV0 share the same reindexed ordering.
-                                    writer.WriteLine("SetTextureCoordinates, {0}, {1}, {2}", i, reader.ReadSingle().ToString(SFormat), 
-                                        reader.ReadSingle().ToString(SFormat));
+                                    writer.WriteLine("SetTextureCoordinates, {0}, {1}, {2}", i, reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture), 
+                                        reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture));
                                 }
                                 break;
                             case "UV1":

@@ -112,7 +112,8 @@ namespace HmmoConverter {
                     if (!File.Exists(lightmapPath)) {
                         Bitmap lightmapBitmap = new Bitmap(1, 1, PixelFormat.Format32bppArgb);
                         lightmapBitmap.SetPixel(0, 0, Color.FromArgb(material.EmissiveColor.R, material.EmissiveColor.G, material.EmissiveColor.B));
-                        lightmapBitmap.Save(lightmapPath);
+                        lightmapBitmap.Save(lightmapPath, ImageFormat.Bmp);
+                        lightmapBitmap.Dispose();
                     }
                 }
 
@@ -128,10 +129,10 @@ namespace HmmoConverter {
                     if (texture_path.Length > 255) throw new ArgumentOutOfRangeException("Day texture file name is too long");
                     writer.WriteSizedString(texture_path);
 
-                    string lightmap_path_auto = Path.GetFileNameWithoutExtension(texture_path) + "_LM" + Path.GetExtension(texture_path);
-                    if (File.Exists(lightmap_path_auto)) {
+                    string lightmap_path_auto = Path.Combine(Path.GetDirectoryName(texture_path), Path.GetFileNameWithoutExtension(texture_path) + "_LM" + Path.GetExtension(texture_path));
+                    if (File.Exists(Path.Combine(currentDir, lightmap_path_auto))) {
                         if (lightmap_path_auto.Length > 255) throw new ArgumentOutOfRangeException("LightMap texture file name is too long");
-                        lightmap = lightmap_path_auto; // Set filename of detected LM
+                        lightmap = lightmap_path_auto; // Set path of detected LM
                     }
                 }
 

@@ -86,7 +86,7 @@ namespace HmmoConverter
 
                 Console.ForegroundColor = ConsoleColor.Green;
                 Console.WriteLine("Conversion has been finished for all models.");
-            }catch (InvalidProgramException exception) {
+            }catch (Exception exception) {
                 Console.ForegroundColor = ConsoleColor.Red;
                 Console.WriteLine();
                 Console.WriteLine("Error During Conversion:");

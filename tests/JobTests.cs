@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -34,6 +35,7 @@ namespace HmmoConverter.Tests {
         public void CsvConvertsAndOtherFormatsAreRefused() {
             string folder = Files.NewFolder();
             File.WriteAllText(Path.Combine(folder, "tex", "wall.png"), "");
+            File.WriteAllText(Path.Combine(folder, "tex", "wall_LM.png"), "");
             string csv = Files.Write(folder, "a.csv", QuadAndCubeCsv.Concat(new[] { "Bogus, 1" }).ToArray());
             string printed = Files.Main(csv, Files.Write(folder, "b.txt", "text"));
 
@@ -45,6 +47,7 @@ namespace HmmoConverter.Tests {
             Assert.Contains("SetTextureCoordinates, 2, 1, 0.5", back);
             Assert.Contains("AddFace, 0, 1, 2", back);
             Assert.Contains("LoadTexture, tex/wall.png", back);
+            Assert.Contains("; tex/wall_LM.png", back);
             Assert.Contains("SetColor, 200, 100, 50, 255", back);
             Assert.False(File.Exists(Path.Combine(folder, "b.txt.hmmo")));
         }
@@ -84,7 +87,7 @@ namespace HmmoConverter.Tests {
             Directory.CreateDirectory(Path.Combine(folder, "parts"));
             Files.Write(folder, "parts/part.csv", "Cube, 1, 1, 1", "SetEmissiveColor, 255, 128, 0");
             string conf = Files.Write(folder, "scene.conf",
-                "[config]", "hack = legacy", "hmmsimfunc =",
+                "[config]", "hack = legacy", "hmmsimfunc = autolightmap",
                 "[object]", "name = Door", "position = 1, 0, 0", "local = 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 2",
                 "model = parts/part.csv", "keytx = 0 linear*3 8", "keyry = 0 2*QuadraticEaseInOut 90",
                 "[object]", "name = Lamp", "model = parts/part.csv", "keytx = duplicate", "keysx = 1 Nothing 2",
@@ -103,6 +106,7 @@ namespace HmmoConverter.Tests {
             Assert.Contains("AddVertex, 2, 1, -1", back);
             Assert.Contains("SetEmissiveColor, 255, 128, 0", back);
             Assert.True(File.Exists(Path.Combine(folder, "lm_ff8000.autogen.bmp")));
+            Assert.Contains("FAILED!", Files.Main(Path.Combine(folder, "none.conf")));
         }
 
         [Fact]
@@ -113,7 +117,15 @@ namespace HmmoConverter.Tests {
 
             Assert.Contains("Unsupported Format.", Files.Main(csv + ".hmmo"));
             Assert.False(File.Exists(csv + ".hmmo.csv"));
-            string back = Files.ReadBack(csv + ".hmmo");
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            string back;
+            try {
+                back = Files.ReadBack(csv + ".hmmo");
+            } finally {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Contains("AddVertex, 0.5, 2.5, -0.5", back);
             Assert.Contains("; HmmObj10", back);
             Assert.Equal(2, back.Split(new[] { "CreateMeshBuilder" }, System.StringSplitOptions.None).Length - 1);
         }
