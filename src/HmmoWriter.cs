@@ -69,16 +69,16 @@ namespace HmmoConverter {
             if (OptimizeMaterial) ObjectUtilty.OptimizeMaterial(ref staticObject.Mesh);
 
             // Initialization
-            Mesh lob_obj = staticObject.Mesh; // Most to type habits from Lua code
+            Mesh mesh = staticObject.Mesh;
 
             // Material + TriangleSet Part
             // Dump models by material
-            IEnumerable<IGrouping<ushort, MeshFace>> groupedByMaterial = lob_obj.Faces.GroupBy(f => f.Material);
+            IEnumerable<IGrouping<ushort, MeshFace>> groupedByMaterial = mesh.Faces.GroupBy(f => f.Material);
             // One [Material] block is written per material that faces actually use. Materials with
             // no faces produce nothing.
             foreach (IGrouping<ushort, MeshFace> materialGroup in groupedByMaterial) {
                 writer.WriteSizedString("[Material]"); // Tag
-                MeshMaterial material = lob_obj.Materials[materialGroup.Key];
+                MeshMaterial material = mesh.Materials[materialGroup.Key];
 
                 // Color
                 writer.WriteSizedString("Color");
@@ -168,7 +168,7 @@ namespace HmmoConverter {
                 writer.WriteSizedString("Vertices");
                 writer.Write(reindex.Length);
                 foreach (ushort i in reindex) {
-                    VertexTemplate vertex = lob_obj.Vertices[i];
+                    VertexTemplate vertex = mesh.Vertices[i];
                     writer.Write((float)vertex.Coordinates.X);
                     writer.Write((float)vertex.Coordinates.Y);
                     writer.Write((float)vertex.Coordinates.Z);
@@ -181,7 +181,7 @@ namespace HmmoConverter {
                     writer.WriteSizedString("UV" + texLayer);
                     writer.Write(reindex.Length);
                     foreach (ushort i in reindex) {
-                        VertexTemplate vertex = lob_obj.Vertices[i];
+                        VertexTemplate vertex = mesh.Vertices[i];
                         writer.Write((float)vertex.TextureCoordinates.X);
                         writer.Write((float)vertex.TextureCoordinates.Y);
                     }
