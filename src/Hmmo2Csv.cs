@@ -50,7 +50,7 @@ namespace HmmoConverter {
                     // Tags are read until end of stream. Each case must consume exactly its
                     // payload, or every later read goes out of step.
                     while (fs.Position < fs.Length) {
-                        int loopi;
+                        int count;
                         string keyword = reader.ReadSizedString();
                         writer.Comment(keyword);
                         switch (keyword) {
@@ -67,8 +67,8 @@ namespace HmmoConverter {
                                 writer.WriteLine();
                                 break;
                             case "KeyFrames":
-                                loopi = reader.ReadInt32();
-                                for (int i = 0; i < loopi; i ++) {
+                                count = reader.ReadInt32();
+                                for (int i = 0; i < count; i ++) {
                                     writer.Write("; ");
                                     writer.Write(reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture) + " ");
                                     writer.Write(reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture) + " ");
@@ -131,8 +131,8 @@ namespace HmmoConverter {
                                 writer.Comment(lmtex);
                                 break;
                             case "Vertices":
-                                loopi = reader.ReadInt32();
-                                for (int i = 0; i < loopi; i++) {
+                                count = reader.ReadInt32();
+                                for (int i = 0; i < count; i++) {
                                     writer.WriteLine("AddVertex, {0}, {1}, {2}",
                                         reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture),
                                         reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture),
@@ -140,8 +140,8 @@ namespace HmmoConverter {
                                 }
                                 break;
                             case "UV0":
-                                loopi = reader.ReadInt32();
-                                for (int i = 0; i < loopi; i++) {
+                                count = reader.ReadInt32();
+                                for (int i = 0; i < count; i++) {
                                     // The index i matches the vertex order, because Vertices and
                                     // UV0 share the same reindexed ordering.
                                     writer.WriteLine("SetTextureCoordinates, {0}, {1}, {2}", i, reader.ReadSingle().ToString(SFormat, CultureInfo.InvariantCulture), 
@@ -149,18 +149,18 @@ namespace HmmoConverter {
                                 }
                                 break;
                             case "UV1":
-                                loopi = reader.ReadInt32();
+                                count = reader.ReadInt32();
                                 // The UV1 floats are still read, to keep the stream aligned for
                                 // the next tag.
                                 writer.Comment("UV1 discarded because CSV does not suppport LightMap.");
-                                for (int i = 0; i < loopi; i++) {
+                                for (int i = 0; i < count; i++) {
                                     reader.ReadSingle();
                                     reader.ReadSingle();
                                 }
                                 break;
                             case "Indices":
-                                loopi = reader.ReadInt32();
-                                for (int i = 0; i < loopi; i++) {
+                                count = reader.ReadInt32();
+                                for (int i = 0; i < count; i++) {
                                     writer.WriteLine("AddFace, {0}, {1}, {2}", reader.ReadUInt32(), reader.ReadUInt32(), reader.ReadUInt32());
                                 }
                                 break;
@@ -172,7 +172,6 @@ namespace HmmoConverter {
                         }
                     }
                     // Create last mesh
-                                // Write CreateMeshBuilder
                                 if (texture_day != "" && texture_dark != "") {
                                     // The last block's state has no following [Material] tag to
                                     // flush it, so it is written here.
