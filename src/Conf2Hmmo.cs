@@ -55,8 +55,7 @@ namespace HmmoConverter
                         {
                             mcnt++;
                             string objName = TryDict(dict, "name", "");
-                            Vector3 displacement;
-                            displacement = new Vector3();
+                            Vector3 displacement = new Vector3();
                             // An empty or missing position leaves a zero offset without a warning.
                             string[] pos = TryDict(dict, "position", "").Split(new char[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries)?.Select(p => p.Trim())?.ToArray();
                             if (pos?.Length > 0)
