@@ -1,4 +1,3 @@
-using HmmoConverter;
 using OpenBveApi;
 using OpenBveApi.Hosts;
 using OpenBveApi.Interface;
